@@ -97,7 +97,7 @@ public class SetupTests : IDisposable
         var setup = Setup("/atualizar");
         const string click = "search --sync --onlyvisible --name Atualizando mousemove 0 0 mousemove --window %1 340 106 click 1";
         Xdotool(click);
-        Assert.False(setup.WaitForExit(4500));
+        Assert.False(setup.WaitForExit(5000));
         Assert.False(File.Exists(Installed));
         Xdotool(click);
         Exits(setup, 0);
