@@ -69,8 +69,7 @@ internal static class Setup
                     double t = (DateTime.Now - inicio).TotalSeconds;
                     lb.Text = t < 4 ? "Fechando o Conecta IFC…"
                                     : "Feche as outras janelas do Conecta IFC (salve o que estiver aberto) para continuar.";
-                    // The button appears only after 4 seconds, e.g. at t = 4.5 it is visible, so a
-                    // quickly closing app never shows it.
+                    // The button appears only after 4 seconds, so a quickly closing app never shows it.
                     bt.Visible = t > 4;
                     await System.Threading.Tasks.Task.Delay(500);
                 }
